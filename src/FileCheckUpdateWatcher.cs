@@ -8,7 +8,7 @@ internal sealed class FileCheckUpdateWatcher : IDisposable
 {
     private const uint EventObjectInvoked=0x8013,PmRemove=0x0001,GaRoot=2;
     private readonly WinEventDelegate callback; private readonly uint pid; private IntPtr hook,main;
-    private string originalTitle="PentaClash",lastTitle=""; private Task<LauncherAutoUpdater.PendingUpdate>? checking;
+    private string originalTitle="PentaClash",lastTitle=""; private Task<LauncherAutoUpdater.PendingUpdate?>? checking;
     private LauncherAutoUpdater.PendingUpdate? pending; private bool startupRequested,disposed;
     private readonly CancellationTokenSource cancel=new(); private bool handedOff;
     private long downloaded,total; private long nextPaint; private ITaskbarList3? taskbar; private object? taskbarObject;
