@@ -83,15 +83,14 @@ internal static class LauncherAutoUpdater
 			tempExe=running+".updating-"+Guid.NewGuid().ToString("N")+".new";
 			using CancellationTokenSource downloadCancel=CancellationTokenSource.CreateLinkedTokenSource(cancel);
 			downloadCancel.CancelAfter(TimeSpan.FromMinutes(6));
-			CancellationToken csToken=downloadCancel.Token;
 			reportProgress(0,expectedBytes);
 			using HttpResponseMessage response=http.GetAsync(downloadUrl,
-				HttpCompletionOption.ResponseHeadersRead,csToken).GetAwaiter().GetResult();
+				HttpCompletionOption.ResponseHeadersRead,downloadCancel.Token).GetAwaiter().GetResult();
 			if(response.StatusCode!=HttpStatusCode.OK)
 				throw new HttpRequestException("Update download HTTP "+(int)response.StatusCode);
 			if(response.Content.Headers.ContentLength is {} downloadLength&&downloadLength!=expectedBytes)
 				throw new InvalidDataException("Update size differs from manifest.");
-			using Stream networkStream=response.Content.ReadAsStream(csToken);
+			using Stream networkStream=response.Content.ReadAsStream(downloadCancel.Token);
 			using FileStream output=new(tempExe,FileMode.CreateNew,FileAccess.Write,FileShare.None,128*1024);
 			using IncrementalHash sha256=IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
 			byte[] buffer=new byte[128*1024];
@@ -99,7 +98,7 @@ internal static class LauncherAutoUpdater
 			int read;
 			// Reads until the stream ends rather than stopping at expectedBytes, so a server
 			// sending extra data is rejected by the check below instead of being silently cut off.
-			while((read=networkStream.ReadAsync(buffer.AsMemory(),csToken).AsTask().GetAwaiter().GetResult())>0)
+			while((read=networkStream.ReadAsync(buffer.AsMemory(),downloadCancel.Token).AsTask().GetAwaiter().GetResult())>0)
 			{
 				received+=read;
 				if(received>expectedBytes)throw new InvalidDataException("Downloaded data exceeds expected size.");
